@@ -1152,9 +1152,7 @@ namespace WinUtils
                     {
                         foreach (var hardwareID in matchedPatterns)
                         {
-                            // DeviceId is not set here, so the grouping below keys on HardwareId.
-                            // Only one device per pattern survives.
-                            ret.Add(new HWIDInfo { HardwareId = hardwareID, InstanceId = deviceId, Name = queryObj["Name"] as string, Class = queryObj["PnpClass"] as string, Description = queryObj["Description"] as string });
+                            ret.Add(new HWIDInfo { HardwareId = hardwareID, DeviceId = deviceId, InstanceId = deviceId, Name = queryObj["Name"] as string, Class = queryObj["PnpClass"] as string, Description = queryObj["Description"] as string });
                         }
                     }
                 }
@@ -1171,19 +1169,17 @@ namespace WinUtils
         /// </summary>
         static public List<HWIDInfo> GetHWIDFromList(string[] hardwareIds)
         {
-            // hardwareIds is used here before the null check below, so a null array throws at this
-            // point.
+            if (hardwareIds == null || hardwareIds.Length == 0)
+            {
+                return new List<HWIDInfo>();
+            }
+
             logWrite($"GetHWIDFromList: Searching for {hardwareIds.Length} hardware ID patterns");
             foreach (var id in hardwareIds)
             {
                 logWrite("  Pattern: " + id);
             }
             logWrite("-----\n");
-
-            if (hardwareIds == null || hardwareIds.Length == 0)
-            {
-                return new List<HWIDInfo>();
-            }
 
             // Normalize patterns: trim and dedupe (case-insensitive)
             var patterns = hardwareIds.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -2056,6 +2052,20 @@ namespace WinUtils
         }
 
         /// <summary>
+        /// Blocks until a WinRT operation has completed, whether it succeeded or failed, and hands
+        /// it back. GetResults throws on an operation that has not completed.
+        /// </summary>
+        static private IAsyncOperationWithProgress<TResult, TProgress> waitForCompletion<TResult, TProgress>(IAsyncOperationWithProgress<TResult, TProgress> operation)
+        {
+            using (var completed = new System.Threading.ManualResetEventSlim(false))
+            {
+                operation.Completed = (info, status) => completed.Set();
+                completed.Wait();
+            }
+            return operation;
+        }
+
+        /// <summary>
         /// Removes for all users, first bundle packages found by name, then any package whose name
         /// contains packageName. Each removal is awaited before the next one starts.
         /// </summary>
@@ -2070,9 +2080,9 @@ namespace WinUtils
             foreach (var package in packages)
             {
                 var removalOperation = packageManager.RemovePackageAsync(package.Id.FullName, RemovalOptions.RemoveForAllUsers);
-                var removalTask = Task.Run(() => removalOperation);
-                // Awaiting the task only gives back the operation; GetResults then reads the
-                // completed deployment result.
+                var removalTask = Task.Run(() => waitForCompletion(removalOperation));
+                // Awaiting the task gives back the operation once it has completed; GetResults then
+                // reads the deployment result.
                 var task = await removalTask;
                 var result = task.GetResults();
                 if (!String.IsNullOrEmpty(result.ErrorText))
@@ -2087,7 +2097,7 @@ namespace WinUtils
             foreach (var package in packages)
             {
                 var removalOperation = packageManager.RemovePackageAsync(package.Id.FullName, RemovalOptions.RemoveForAllUsers);
-                var removalTask = Task.Run(() => removalOperation);
+                var removalTask = Task.Run(() => waitForCompletion(removalOperation));
                 var task = await removalTask;
                 var result = task.GetResults();
                 if (!String.IsNullOrEmpty(result.ErrorText))
@@ -2131,9 +2141,9 @@ namespace WinUtils
 
             PackageManager packageManager = new PackageManager();
 
-            // GetResults is called right after the call starts, without waiting for the operation
-            // to finish.
-            var result = packageManager.AddPackageAsync(packageUri, null, DeploymentOptions.None).GetResults();
+            // GetResults is called once the operation has completed, so a failed add still gives
+            // its error text.
+            var result = waitForCompletion(packageManager.AddPackageAsync(packageUri, null, DeploymentOptions.None)).GetResults();
             if (!String.IsNullOrEmpty(result.ErrorText))
             {
                 logWrite("Error adding package: " + result.ErrorText);
@@ -2227,7 +2237,7 @@ namespace WinUtils
             PackageManager packageManager = new PackageManager();  
 
             // Add the package to the system
-            var result = packageManager.AddPackageAsync(packageUri, dependencyUrls, DeploymentOptions.None).GetResults();
+            var result = waitForCompletion(packageManager.AddPackageAsync(packageUri, dependencyUrls, DeploymentOptions.None)).GetResults();
             if (!String.IsNullOrEmpty(result.ErrorText))
             {
                 logWrite("Error adding package: " + result.ErrorText);
@@ -2253,7 +2263,7 @@ namespace WinUtils
             {
                 Uri licenseUri = new Uri(Path.GetFullPath(licensePath));
                 var licenseOperation = packageManager.AddPackageAsync(licenseUri, null, DeploymentOptions.None);
-                var licenseResult = licenseOperation.GetResults();
+                var licenseResult = waitForCompletion(licenseOperation).GetResults();
                 if (!String.IsNullOrEmpty(licenseResult.ErrorText))
                 {
                     logWrite("Error adding license: " + licenseResult.ErrorText);

@@ -62,6 +62,15 @@ namespace WinUtils.Tests
         }
 
         [Fact]
+        public void GetHWIDFromListReturnsEmptyForNoPatternsBeforeAskingWmi()
+        {
+            using var dir = new TestDirectory();
+            Assert.Empty(Utils.GetHWIDFromList(null!));
+            Assert.Empty(Utils.GetHWIDFromList(new string[0]));
+            Assert.Empty(Utils.GetHWIDFromList(new[] { " ", "" }));
+        }
+
+        [Fact]
         public void EnumDriversParsesPnputilOutput()
         {
             using var dir = new TestDirectory();

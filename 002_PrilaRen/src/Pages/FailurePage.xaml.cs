@@ -27,6 +27,9 @@ namespace PrilaRen.Pages
             WizardShell.CloseButtonVisibility = Visibility.Visible;
             WizardShell.SetText("CloseButton", Localization.LocalizationManager.Get("Close") ?? "");
 
+            // The shell hosts this page's layout; the shell, not this control, is what MainWindow
+            // puts on screen.
+            WizardShell.PageContent = this.Content as UIElement;
             WizardShell.SetText("FailureTitle", Localization.LocalizationManager.Get("FailureTitle") ?? "");
             WizardShell.SetText("FailureMessage", Localization.LocalizationManager.Get("FailureMessage") ?? "");
 
@@ -57,10 +60,6 @@ namespace PrilaRen.Pages
             FailureLogLinkText.Inlines.Clear();
 
             FailureLogLinkText.Inlines.Add(Localization.LocalizationManager.Get("FailureLogLinkText"));
-
-            // The shell hosts this page's layout; the shell, not this control, is what MainWindow
-            // puts on screen.
-            WizardShell.PageContent = this.Content as UIElement;
 
             // Hook Close button to exit installer
             WizardShell.CloseButton.Click += CloseButton_Click;

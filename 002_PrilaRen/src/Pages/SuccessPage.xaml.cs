@@ -8,13 +8,10 @@ namespace PrilaRen.Pages
         public WizardPageBase WizardShell { get; }
 
         /// <summary>
-        /// Passed to Shutdown on close: INSTALLER_SUCCESS or INSTALLER_SUCCESS_REBOOT.
+        /// exitCode (INSTALLER_SUCCESS or INSTALLER_SUCCESS_REBOOT) is passed to Shutdown on close.
         /// </summary>
-        private readonly int exitCode;
-
         public SuccessPage(int exitCode, string productVersionInstalled, bool upgradeAvailable)
         {
-            this.exitCode = exitCode;
             InitializeComponent();
             // The same layouts as ProgressPage: installed and no upgrade means it was uninstalled.
             string key = productVersionInstalled != null && !upgradeAvailable ? "SuccessUninstalledText"

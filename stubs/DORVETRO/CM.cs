@@ -6,8 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace DORVETRO.CM
 {
@@ -112,7 +111,7 @@ namespace DORVETRO.CM
             {
                 return all;
             }
-            var roots = JsonSerializer.Deserialize<List<DeviceNode>>(File.ReadAllText(path)) ?? new List<DeviceNode>();
+            var roots = JsonConvert.DeserializeObject<List<DeviceNode>>(File.ReadAllText(path)) ?? new List<DeviceNode>();
             Flatten(roots, null, all);
             return all;
         }

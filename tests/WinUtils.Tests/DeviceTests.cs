@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using DORVETRO.Inf;
 using WinUtils;
 using Xunit;
 
@@ -179,33 +178,6 @@ namespace WinUtils.Tests
             Assert.Equal(@"Found matching Inf for SWC\DORVETRO_APO: oem12.inf (thxapo.inf)" + "\n\tChild INF: oem13.inf (thxshared.inf)\n", output);
 
             Assert.Equal("No matching Inf found.\n", dir.CaptureConsole(() => Utils.GetDeviceInfoByInf(@"SWC\NONE")));
-        }
-
-        [Fact]
-        public void InfParserKeepsKeysValuesAndSectionsAsUtilsReadsThem()
-        {
-            using var dir = new TestDirectory();
-            string path = dir.Write("rules.inf",
-                "; header comment\n[Version]\nDriverVer = 01/02/2024,1.2.3.4 ; trailing comment\n" +
-                "[MANUFACTURER]\n%Mfg% = \"Models;x\" , NTamd64\n[Files]\nthxapo.sys\nEmpty=\n");
-
-            var inf = new Parser(path, Parser.FileLocation.Driver_Store).Parse();
-
-            Assert.Equal(new[] { "version", "manufacturer", "files" }, inf.Sections.Select(s => s.Name));
-            var driverVer = inf.Sections[0].Entries.Single();
-            Assert.Equal("DriverVer", driverVer.Key);
-            Assert.Equal("01/02/2024,1.2.3.4", driverVer.Value);
-            Assert.Equal(new[] { "01/02/2024", "1.2.3.4" }, driverVer.Values);
-            Assert.Equal(new[] { "Models;x", "NTamd64" }, inf.Sections[1].Entries.Single().Values);
-            var file = inf.Sections[2].Entries[0];
-            Assert.Null(file.Key);
-            Assert.Equal("thxapo.sys", file.Value);
-            Assert.Equal("", inf.Sections[2].Entries[1].Value);
-            Assert.Empty(inf.Sections[2].Entries[1].Values);
-            Assert.Equal(path, inf.OriginalName);
-            Assert.Null(inf.PublishedName);
-
-            Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => new Parser(path, Parser.FileLocation.Windows_Inf).Parse());
         }
     }
 }

@@ -511,10 +511,11 @@ namespace WinUtils
                 {
                     process.Start();
 
-                    // Reading stdout fully and then stderr can block if the child fills the stderr
-                    // pipe first; these reads happen before WaitForExit.
+                    // stderr is read while stdout is, so a child that fills the stderr pipe first
+                    // does not block; both reads happen before WaitForExit.
+                    var errorRead = process.StandardError.ReadToEndAsync();
                     output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string error = errorRead.Result;
 
                     process.WaitForExit();
 
@@ -753,10 +754,9 @@ namespace WinUtils
                 if (infOriginal != null)
                 {
                     infOriginal = System.IO.Path.GetFileName(infOriginal);
-                    // Dictionary.Add throws on a duplicate key. This holds if two children, or a
-                    // child and an extension, share one published INF. The same applies to
-                    // childMatches below.
-                    driverCounts.Add(node.DriverInfPath, infOriginal);
+                    // Set by key, so two children, or a child and an extension, that share one
+                    // published INF list it once. The same applies to childMatches below.
+                    driverCounts[node.DriverInfPath] = infOriginal;
                 }
             }
             // The USB parent node itself is listed for removal. Devices with other enumerators are
@@ -777,7 +777,7 @@ namespace WinUtils
 
                     if (matchedDeviceNodes.Count > 0)
                     {
-                        childMatches.Add(child.DriverInfPath, matchedDeviceNodes);
+                        childMatches[child.DriverInfPath] = matchedDeviceNodes;
                     }
                     else
                     {
@@ -786,7 +786,7 @@ namespace WinUtils
                         if (infOriginal != null)
                         {
                             infOriginal = System.IO.Path.GetFileName(infOriginal);
-                            driverCounts.Add(child.DriverInfPath, infOriginal);
+                            driverCounts[child.DriverInfPath] = infOriginal;
                         }
                     }
                     // Each DORVETRO child is listed for device removal even when its driver is
@@ -799,7 +799,7 @@ namespace WinUtils
             {
                 if (ext.Provider.Contains("DORVETRO"))
                 {
-                    driverCounts.Add(ext.InfPath, ext.OriginalName);
+                    driverCounts[ext.InfPath] = ext.OriginalName;
                 }
             }
 
@@ -972,13 +972,14 @@ namespace WinUtils
         }
 
 
+        [Flags]
         public enum CpuEnum
         {
             NA = 0,
             SSE = 1,
             SSE2 = 2,
-            AVX = 3,
-            AVX2 = 4,
+            AVX = 4,
+            AVX2 = 8,
         }
 
         /// <summary>
@@ -1376,7 +1377,7 @@ namespace WinUtils
             {
                 if (device.HardwareId != null)
                 {
-                    hwids.AddRange(inf.Sections.FirstOrDefault(x => x.Name.ToLower().StartsWith(infSection?.ToLower()+"."))?.Entries.Select(x => x.Values).SelectMany(list => list).OfType<string>().Where (entry => device.HardwareId.Contains(entry)).ToList());
+                    hwids.AddRange(inf.Sections.FirstOrDefault(x => x.Name.ToLower().StartsWith(infSection?.ToLower()+"."))?.Entries.Select(x => x.Values).SelectMany(list => list).OfType<string>().Where (entry => device.HardwareId.Contains(entry)).ToList() ?? new List<string>());
                 }
             }
             return hwids.Distinct().ToList();
@@ -1401,7 +1402,7 @@ namespace WinUtils
             string registryPath = @"SYSTEM\HardwareConfig\Current";
 
             // Open the registry key
-            RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath, false);
+            using RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath, false);
 
             if (registryKey != null)
             {
@@ -1414,7 +1415,7 @@ namespace WinUtils
                 string manuFamily = $"{systemManufacturer}&{systemFamily}";
 
                 // Open the ComputerIds subkey
-                RegistryKey computerIdsKey = registryKey.OpenSubKey("ComputerIds");
+                using RegistryKey computerIdsKey = registryKey.OpenSubKey("ComputerIds");
 
                 if (computerIdsKey != null)
                 {
@@ -1448,13 +1449,13 @@ namespace WinUtils
 
         /// <summary>
         /// Takes the 8 characters after "SUBSYS_". For example, "...&amp;SUBSYS_AAAABBBB&amp;REV_1"
-        /// gives "AAAABBBB". The search is case-insensitive, but the ID must contain SUBSYS_ with 8
-        /// characters after it.
+        /// gives "AAAABBBB". The search is case-insensitive; an ID without SUBSYS_ gives null, and
+        /// one with SUBSYS_ must have 8 characters after it.
         /// </summary>
         static public string? GetSSID(string hardwareId)
         {
             string? ssid = null;
-            if (hardwareId != null)
+            if (hardwareId != null && hardwareId.ToUpper().Contains("SUBSYS_"))
             {
                 ssid = hardwareId.Substring(hardwareId.ToUpper().IndexOf("SUBSYS_") + "SUBSYS_".Length, "12345678".Length);
             }
@@ -1483,7 +1484,7 @@ namespace WinUtils
 
                 var content = System.IO.File.ReadAllText(DORVETROExtInfPath);
 
-                info.Found = content.Contains(info.SSID);
+                info.Found = info.SSID != null && content.Contains(info.SSID);
 
                 var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\HardwareConfig\Current", false);
                 if (registryKey != null)
@@ -1590,7 +1591,7 @@ namespace WinUtils
 
         /// <summary>
         /// Lists the DORVETRO entries for a Media device: the DORVETRO extension INF if the device
-        /// has any extensions, otherwise the device's own driver, followed by each direct child
+        /// has one, otherwise the device's own driver, followed by each direct child
         /// whose instance ID contains DORVETRO. Returns empty for an empty ID or an unknown device.
         /// </summary>
         static public List<DeviceItem> EnumDORVETRODevices(string deviceId)
@@ -1603,10 +1604,9 @@ namespace WinUtils
                 {
                     string? originalName = null;
 
-                    if (device.ExtensionInfs.Count > 0)
+                    if (device.ExtensionInfs.Any(x => x.Provider.Contains("DORVETRO")))
                     {
-                        // When extensions exist but none is from DORVETRO, dorvetroInf is null
-                        // here. Two DORVETRO extensions make SingleOrDefault throw.
+                        // Two DORVETRO extensions make SingleOrDefault throw.
                         var dorvetroInf = device.ExtensionInfs.SingleOrDefault(x => x.Provider.Contains("DORVETRO"));
                         originalName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", dorvetroInf.InfPath));
                         devices.Add(new DeviceItem
@@ -1742,7 +1742,7 @@ namespace WinUtils
                     if (driverList.Count > 0)
                     {
                         logWrite("Devcon: Found DeviceID: " + driverList[0].DeviceID);
-                        ExecProcess(devconPath + "\\devcon_amd64.exe", "remove " + driverList[0].DeviceID, null);
+                        ExecProcess(devconPath + "\\devcon_amd64.exe", "remove \"@" + driverList[0].DeviceID + "\"", null);
                     }
                     return;
                 }
@@ -2066,6 +2066,20 @@ namespace WinUtils
         }
 
         /// <summary>
+        /// The family name of the installed package that the package or bundle file at packagePath
+        /// holds, found by the Name and Publisher of the Identity in its manifest.
+        /// </summary>
+        static private string getAppxFamilyName(PackageManager packageManager, string packagePath)
+        {
+            using (var archive = ZipFile.OpenRead(packagePath))
+            using (var manifest = (archive.GetEntry("AppxManifest.xml") ?? archive.GetEntry("AppxMetadata/AppxBundleManifest.xml")).Open())
+            {
+                var identity = System.Xml.Linq.XDocument.Load(manifest).Descendants().First(x => x.Name.LocalName == "Identity");
+                return packageManager.FindPackages(identity.Attribute("Name").Value, identity.Attribute("Publisher").Value).First().Id.FamilyName;
+            }
+        }
+
+        /// <summary>
         /// Removes for all users, first bundle packages found by name, then any package whose name
         /// contains packageName. Each removal is awaited before the next one starts.
         /// </summary>
@@ -2154,7 +2168,7 @@ namespace WinUtils
 
                 try
                 {
-                    packageManager.ProvisionPackageForAllUsersAsync(packageUri.ToString()).GetResults();
+                    packageManager.ProvisionPackageForAllUsersAsync(getAppxFamilyName(packageManager, packagePath)).AsTask().GetAwaiter().GetResult();
                     logWrite("Package provisioned for all users successfully!");
                 }
                 catch (Exception e)
@@ -2249,7 +2263,7 @@ namespace WinUtils
                 // Provision the package for all users
                 try
                 {
-                    packageManager.ProvisionPackageForAllUsersAsync(packageUri.ToString()).GetResults();
+                    packageManager.ProvisionPackageForAllUsersAsync(getAppxFamilyName(packageManager, packagePath)).AsTask().GetAwaiter().GetResult();
                     logWrite("Package provisioned for all users successfully!");
                 }
                 catch (Exception e)
@@ -2708,7 +2722,7 @@ namespace WinUtils
                 var patterns = new[] { @"*.exe", @"*.dll", @"*.cat", @"*.sys", @"*.cab", @"*.bin" };
 
                 // Get files for each pattern and combine them
-                files = patterns.SelectMany(ext => Directory.GetFiles(Path.GetDirectoryName(searchPath), ext, SearchOption.AllDirectories)).ToList();
+                files = patterns.SelectMany(ext => Directory.GetFiles(searchPath, ext, SearchOption.AllDirectories)).ToList();
             }
             else if (System.IO.File.Exists(path))
             {

@@ -35,7 +35,8 @@ namespace WinUtils.Tests
                   { "Class": "SoftwareComponent", "InstanceID": "SWD\\DRIVERENUM\\DORVETRO_SHARED&2", "HardwareIds": ["SWC\\DORVETRO_SHARED"],
                     "FriendlyName": "Shared B", "DriverProvider": "DORVETRO", "DriverInfPath": "oem13.inf", "Version": "1.2.3.4", "IsPresent": false } ] },
               { "Class": "Media", "InstanceID": "HDAUDIO\\FUNC_01&VEN_10EC&DEV_0287&SUBSYS_AAAABBBB\\3", "HardwareIds": ["HDAUDIO\\FUNC_01&VEN_10EC&DEV_0287&SUBSYS_AAAABBBB"],
-                "FriendlyName": "Realtek Audio", "DriverProvider": "Realtek", "DriverInfPath": "oem30.inf" }
+                "FriendlyName": "Realtek Audio", "DriverProvider": "Realtek", "DriverInfPath": "oem30.inf",
+                "ExtensionInfs": [ { "Provider": "Realtek", "InfPath": "oem31.inf" } ] }
             ]
             """;
 
@@ -134,6 +135,21 @@ namespace WinUtils.Tests
 
             Assert.Null(Utils.SafeUninstall(@"USB\UNKNOWN\1"));
             Assert.Null(Utils.SafeUninstall(Realtek));
+
+            // Two children of one device that use one published INF list that INF once.
+            dir.SetVariable("DORVETRO_DEVICES", dir.Write("twins.json", """
+                [ { "Class": "Media", "InstanceID": "USB\\VID_1532&PID_0700\\4", "DriverProvider": "Microsoft", "Children": [
+                    { "InstanceID": "SWD\\DORVETRO_APO&4", "HardwareIds": ["SWC\\DORVETRO_APO"], "DriverProvider": "DORVETRO", "DriverInfPath": "oem12.inf" },
+                    { "InstanceID": "SWD\\DORVETRO_APO&5", "HardwareIds": ["SWC\\DORVETRO_APO"], "DriverProvider": "DORVETRO", "DriverInfPath": "oem12.inf" },
+                    { "InstanceID": "SWD\\DORVETRO_SHARED&4", "HardwareIds": ["SWC\\DORVETRO_SHARED"], "DriverProvider": "DORVETRO", "DriverInfPath": "oem13.inf" },
+                    { "InstanceID": "SWD\\DORVETRO_SHARED&5", "HardwareIds": ["SWC\\DORVETRO_SHARED"], "DriverProvider": "DORVETRO", "DriverInfPath": "oem13.inf" } ] },
+                  { "Class": "Media", "InstanceID": "USB\\VID_1532&PID_0800\\5", "DriverProvider": "Microsoft", "Children": [
+                    { "InstanceID": "SWD\\DORVETRO_SHARED&6", "HardwareIds": ["SWC\\DORVETRO_SHARED"], "DriverProvider": "DORVETRO", "DriverInfPath": "oem13.inf" } ] } ]
+                """));
+            var twins = Utils.SafeUninstall(@"USB\VID_1532&PID_0700\4")!;
+            Assert.Equal(new[] { "oem12.inf" }, twins.SafeToRemove!.Drivers!.Keys);
+            Assert.Equal(5, twins.SafeToRemove.Devices!.Count);
+            Assert.Equal(new[] { @"USB\VID_1532&PID_0800\5" }, Assert.Single(twins.UnsafeToRemove!).Devices);
         }
 
         [Fact]
@@ -166,8 +182,29 @@ namespace WinUtils.Tests
             Assert.Equal(new[] { HeadsetB, SharedB }, withoutExtension.Select(d => d.InstanceID));
             Assert.Equal(new[] { "thxusbapo.inf", "thxshared.inf" }, withoutExtension.Select(d => d.OriginalName));
 
+            // Extensions from another provider leave the device's own driver listed.
+            Assert.Equal(new[] { "oem30.inf" }, Utils.EnumDORVETRODevices("VEN_10EC").Select(d => d.PublishedName));
+
             Assert.Empty(Utils.EnumDORVETRODevices(""));
             Assert.Empty(Utils.EnumDORVETRODevices("PID_9999"));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task GetDevicesFromInfViaPSReadsPowerShellsJsonWhileItWritesErrors()
+        {
+            using var dir = new TestDirectory();
+            dir.Write("INF/oem12.inf", "[Version]\nProvider=DORVETRO\nCatalogFile=thxapo.cat\nDriverVer=01/02/2024,1.2.3.4\n");
+            // Answers the path check, then writes more to stderr than a pipe holds before its JSON.
+            string script = dir.Write("bin/powershell.exe", "#!/bin/sh\ncase \"$*\" in *Get-Command*) echo \"pwshPath:$0\"; exit 0;; esac\n" +
+                "head -c 200000 /dev/zero | tr '\\0' e >&2\nprintf '%s' '[{\"PublishedInf\":\"oem12.inf\",\"InstanceId\":\"APO\",\"Present\":true}]'\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            dir.SetVariable("PATH", Path.GetDirectoryName(script) + ":" + System.Environment.GetEnvironmentVariable("PATH"));
+
+            var devices = await System.Threading.Tasks.Task.Run(() => Utils.GetDevicesFromInfViaPS("oem12.inf")).WaitAsync(System.TimeSpan.FromSeconds(60));
+            var device = Assert.Single(devices);
+            Assert.Equal("thxapo.inf", device.OriginalInf);
+            Assert.Equal("1.2.3.4", device.DriverVersion);
+            Assert.Contains(dir.Log, line => line.StartsWith("Error: eee"));
         }
 
         [Fact]

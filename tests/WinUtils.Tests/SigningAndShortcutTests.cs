@@ -36,6 +36,11 @@ namespace WinUtils.Tests
             Assert.Equal("DORVETRO Test Nested", signers["dual.dll"]);
             Assert.Equal("DORVETRO Test Outer", signers["catalog.cat"]);
             Assert.Equal("Unknown", signers["unsigned.bin"]);
+
+            // A folder named without a trailing separator is searched itself, not its parent.
+            File.Copy(Path.Combine(Data, "signed.dll"), Path.Combine(dir.Root, "outside.dll"));
+            Assert.Equal(new[] { "catalog.cat", "dual.dll", "signed.dll", "unsigned.bin" },
+                Utils.GetSigning(Path.Combine(dir.Root, "pkg")).Select(s => s.File).OrderBy(f => f));
         }
 
         [Fact]

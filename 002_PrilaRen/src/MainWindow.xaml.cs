@@ -30,7 +30,10 @@ namespace PrilaRen
         private UninstallPage _uninstallPage;
         private ProgressPage _progressPage;
 
-        private int exitCode = 0;
+        /// <summary>
+        /// The code of the result page on screen; null until one is shown.
+        /// </summary>
+        private int? exitCode = null;
 
         /// <summary>
         /// A relative path, resolved against the working directory.
@@ -129,8 +132,13 @@ namespace PrilaRen
 
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // Once a result page is shown, closing ends the process with its code, without asking.
+            if (exitCode.HasValue)
+            {
+                Application.Current.Shutdown(exitCode.Value);
+            }
             // In silent mode no prompt is shown, and the close always proceeds.
-            if (!App.Silent)
+            else if (!App.Silent)
             {
                 bool result = CustomMessageBox.Show(
                     LocalizationManager.Get("CancelConfirmMessage"),
@@ -231,6 +239,7 @@ namespace PrilaRen
         public void ShowFailurePage()
         {
             // Index 1 is the failure page in the same-version layout.
+            exitCode = App.INSTALLER_FAILURE_SAMEVERSION;
             _currentPageIndex = 1; // Must show only failure page from now.
             PageHost.Content = _pages[_currentPageIndex];
         }

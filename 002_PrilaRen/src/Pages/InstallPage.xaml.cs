@@ -65,7 +65,10 @@ namespace PrilaRen.Pages
                 // Load RTF content into RichTextBox
                 this.RichTextBox.Document.Blocks.Clear();
                 var textRange = new TextRange(RichTextBox.Document.ContentStart, RichTextBox.Document.ContentEnd);
-                textRange.Load(resourceInfo.Stream, DataFormats.Rtf);
+                using (resourceInfo.Stream)
+                {
+                    textRange.Load(resourceInfo.Stream, DataFormats.Rtf);
+                }
             }
             else
             {
@@ -76,7 +79,10 @@ namespace PrilaRen.Pages
                 {
                     this.RichTextBox.Document.Blocks.Clear();
                     var textRange = new TextRange(RichTextBox.Document.ContentStart, RichTextBox.Document.ContentEnd);
-                    textRange.Load(resourceInfo.Stream, DataFormats.Rtf);
+                    using (resourceInfo.Stream)
+                    {
+                        textRange.Load(resourceInfo.Stream, DataFormats.Rtf);
+                    }
                 }
                 else
                 {

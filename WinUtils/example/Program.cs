@@ -1,5 +1,5 @@
 // Lists the DORVETRO devices and the devices that use the published INF named on the command line,
-// e.g. `dotnet run --project 001_WinUtils/example -- oem12.inf`.
+// e.g. `dotnet run --project WinUtils/example -- oem12.inf`.
 using System;
 using WinUtils;
 

@@ -591,10 +591,10 @@ namespace WinUtils
                         if (foundProvider && line.StartsWith("CatalogFile", StringComparison.OrdinalIgnoreCase))
                         {
                             foundCatalog = true;
-                            infInfo.CateglogFile = line.Split('=')[1].Replace("  ", " ").Trim();
+                            infInfo.CatalogFile = line.Split('=')[1].Replace("  ", " ").Trim();
                             // The original INF name is taken from the catalog name. For example,
                             // "thxusbapo.cat" gives "thxusbapo.inf".
-                            infInfo.OriginalInf = infInfo.CateglogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
+                            infInfo.OriginalInf = infInfo.CatalogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
                         }
 
                         // Parse DriverVer
@@ -642,7 +642,7 @@ namespace WinUtils
             public string? PublishedInf { get; set; }
             public string? OriginalInf { get; set; }
             public string? Provider { get; set; }
-            public string? CateglogFile { get; set; }
+            public string? CatalogFile { get; set; }
             public string? DriverVerFull { get; set; }
             public string? DriverVer { get; set; }
             public DateTime DriverDate { get; set; }
@@ -723,7 +723,7 @@ namespace WinUtils
 
             // Only top-level devices are excluded by instance ID. Their children are compared
             // later.
-            var otherDorveTroDevices = dorvetroDevices
+            var otherDorvetroDevices = dorvetroDevices
                 .Where(device => device.InstanceID.Equals(deviceInstanceId) == false).ToList();
 
             var node = DeviceNode.GetByInstanceId(deviceInstanceId);
@@ -770,7 +770,7 @@ namespace WinUtils
             {
                 if (child.DriverProvider.Contains("DORVETRO"))
                 {
-                    var matchedDeviceNodes = otherDorveTroDevices
+                    var matchedDeviceNodes = otherDorvetroDevices
                           .SelectMany(device => device.Children)
                           .Where(other_child => child.HardwareIds.Intersect(other_child.HardwareIds).Any())
                           .ToList();
@@ -838,15 +838,15 @@ namespace WinUtils
 
             var dorvetroDevices = DeviceClass.Media.Devices.Where(device => device.Manufacturer == "(Generic USB Audio)").ToList();
             Console.WriteLine("dorvetro_devices:");
-            ShowDeivceInfo(dorvetroDevices);
+            ShowDeviceInfo(dorvetroDevices);
 
             var dorvetroAPODevices = DeviceClass.AudioProcessingObject.Devices.Where(device => device.InstanceID.Contains("DORVETRO")).ToList();
             Console.WriteLine("dorvetro_apo_devices:");
-            ShowDeivceInfo(dorvetroAPODevices);
+            ShowDeviceInfo(dorvetroAPODevices);
 
             var dorvetroSWDevices = DeviceClass.SoftwareComponent.Devices.Where(device => device.InstanceID.Contains("DORVETRO")).ToList();
             Console.WriteLine("dorvetro_sw_devices:");
-            ShowDeivceInfo(dorvetroSWDevices);
+            ShowDeviceInfo(dorvetroSWDevices);
         }
 
         /// <summary>
@@ -854,7 +854,7 @@ namespace WinUtils
         /// "CM_PROB_NONE" only when the read succeeds with no problem. Any other code is also
         /// printed as phantom.
         /// </summary>
-        private static void ShowDeivceInfo(List<DORVETRO.CM.DeviceNode> devices)
+        private static void ShowDeviceInfo(List<DORVETRO.CM.DeviceNode> devices)
         {
             foreach (var device in devices)
             {
@@ -1287,7 +1287,7 @@ namespace WinUtils
         /// </summary>
         static public string? GetExtensionInf(string path)
         {
-            string? infInfPath = null;
+            string? extensionInfPath = null;
             // Search through all .inf files in the specified directory and its subdirectories
             var infFiles = Directory.GetFiles(path, "*.inf", SearchOption.AllDirectories);
             if (infFiles != null)
@@ -1297,15 +1297,15 @@ namespace WinUtils
                     var lines = System.IO.File.ReadAllLines(infFile);
                     if (lines!= null)
                     {
-                        var matchingLines = lines.SingleOrDefault(x => x.ToLower().Contains("class") && x.ToLower().Contains("extension"));
-                        if (matchingLines != null) {
-                            infInfPath = infFile;
+                        var matchingLine = lines.SingleOrDefault(x => x.ToLower().Contains("class") && x.ToLower().Contains("extension"));
+                        if (matchingLine != null) {
+                            extensionInfPath = infFile;
                             break;
                         }
                     }
                 }
             }
-            return infInfPath;
+            return extensionInfPath;
         }
 
         /// <summary>
@@ -1572,10 +1572,10 @@ namespace WinUtils
                         {
                             item = new EnumDriverItem();
                         }
-                        var lsplt = line.Split(new[] { ':' }, 2);
-                        if (lsplt.Length == 2)
+                        var parts = line.Split(new[] { ':' }, 2);
+                        if (parts.Length == 2)
                         {
-                            setEnumItem(name, lsplt[1].Trim(), item);
+                            setEnumItem(name, parts[1].Trim(), item);
                         }
                         if (enumNameList.IndexOf(name) == (enumNameList.Count - 1))
                         {
@@ -2322,13 +2322,13 @@ namespace WinUtils
                 allPaths.Add(path);
             }
             string? bundlePackageName = null;
-            var testArr = Directory.GetFiles(tempPath, "*.appxbundle");
-            if (testArr.Length > 0)
+            var bundlePaths = Directory.GetFiles(tempPath, "*.appxbundle");
+            if (bundlePaths.Length > 0)
             {
                 // The base path without extension is used to build both the bundle and license
                 // file names. For example, "C:\t\App_1.0.appxbundle" gives
                 // "C:\t\App_1.0_License1.xml".
-                bundlePackageName = testArr[0].Replace(".appxbundle", "");
+                bundlePackageName = bundlePaths[0].Replace(".appxbundle", "");
             }
             string bundleLicensePathName = bundlePackageName + "_License1.xml";
             logWrite("=================================");
@@ -2435,8 +2435,8 @@ namespace WinUtils
                     {
                         packages = Utils.GetAppxPackage();
                         // Two installed packages with the same name make SingleOrDefault throw.
-                        var ret = packages.SingleOrDefault(x => x.Id.Name == itemName);
-                        if (ret == null)
+                        var remaining = packages.SingleOrDefault(x => x.Id.Name == itemName);
+                        if (remaining == null)
                         {
                             break;
                         }
@@ -2862,12 +2862,12 @@ namespace WinUtils
         {
             try
             {
-                var result = GetCertificateFromExecutable(filePath);
-                if (result != null && VerifyAuthenticode(filePath))
+                var certificate = GetCertificateFromExecutable(filePath);
+                if (certificate != null && VerifyAuthenticode(filePath))
                 {
                     // These are substring tests, so any subject containing, for example,
                     // "CN=Microsoft" also matches.
-                    if (result.Subject.Contains("CN=DORVETRO") || result.Subject.Contains("CN=Ixtelin") || result.Subject.Contains("CN=Microsoft"))
+                    if (certificate.Subject.Contains("CN=DORVETRO") || certificate.Subject.Contains("CN=Ixtelin") || certificate.Subject.Contains("CN=Microsoft"))
                     {
                         Console.WriteLine("Signature is valid and from a trusted source.");
                         return SignCheckEnum.SignatureValid;

@@ -1,6 +1,3 @@
-// File: MainWindow.xaml.cs
-// Namespace: PrilaRen
-
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -84,7 +81,7 @@ namespace PrilaRen
             {
                 // Show Install page first
                 if(ProductUpgrade.IsSameVersion(productVersionInstalled, InstallerMetadata?.Version))
-                    {
+                {
                     _failurePage = new FailurePage(App.INSTALLER_FAILURE_SAMEVERSION, productVersionInstalled);
 
                     _installPage = new InstallPage();

@@ -8,27 +8,20 @@ using System.ServiceProcess;
 using IWshRuntimeLibrary;
 using System.IO;
 using DORVETRO.Inf;
-using System.Collections;
 using DORVETRO.PKEY;
 using Windows.Management.Deployment;
 using System.IO.Compression;
 using DORVETRO;
-using Windows.ApplicationModel;
 using Windows.Foundation;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
-using System.Security;
-using Windows.ApplicationModel.Appointments;
-using Windows.UI.Notifications;
 using System.Globalization;
 
 using static DORVETRO.Inf.Parser;
-using static WinUtils.Utils;
 
 
 namespace WinUtils
@@ -210,10 +203,9 @@ namespace WinUtils
         {
             DORVETRO.CM.PropertyKey.Factory = DORVETRO.PKEY.PropertyKey.DORVETROFactory;
 
-            var device = DeviceClass.Media.Devices.SingleOrDefault(device =>
+            return DeviceClass.Media.Devices.SingleOrDefault(device =>
                     device.HardwareIds.Any(hardwareId => hardwareId.Contains(deviceId))
                 );
-            return device;
         }
 
         /// <summary>
@@ -356,9 +348,7 @@ namespace WinUtils
             // Execute the query and get the results
             foreach (ManagementObject device in searcher.Get())
             {
-                // Status is read but never used below.
                 string instanceId = (string)device["DeviceID"];
-                string status = (string)device["Status"];
 
                 // Retrieve the published INF using the provided GetDeviceFromInstanceId function
                 var deviceNode = GetDeviceFromInstanceId(instanceId);
@@ -388,8 +378,7 @@ namespace WinUtils
         static public List<DeviceInfo> GetDevicesFromInfViaPS(string oemInf)
         {
             var devicesAll = enumDevicesViaPS();
-            var devices = devicesAll.Where(x => x.PublishedInf == oemInf).ToList();
-            return devices;
+            return devicesAll.Where(x => x.PublishedInf == oemInf).ToList();
         }
 
         /// <summary>
@@ -481,8 +470,7 @@ namespace WinUtils
             string command = @"-NoProfile -ExecutionPolicy ByPass -Command & { $psPath = (Get-Command powershell).Definition; Write-Output ""pwshPath:$psPath""; if($psPath.ToLower().Contains('" + sysFolder + "')) { exit 0 } else { exit 1 } }";
 
             int exitCode = ExecProcess("powershell.exe", command, sysFolder, null, null, true);
-            bool isValid = exitCode == 0;
-            return isValid;
+            return exitCode == 0;
         }
 
         /// <summary>
@@ -803,7 +791,7 @@ namespace WinUtils
                 }
             }
 
-            var ret = new SafeUninstallJson
+            return new SafeUninstallJson
             {
                 SafeToRemove = new SafeUninstallItemsJson
                 {
@@ -825,7 +813,6 @@ namespace WinUtils
                     };
                 }).ToList()
             };
-            return ret;
         }
 
         /// <summary>
@@ -861,8 +848,7 @@ namespace WinUtils
                 string problemText = "CM_PROB_PHANTOM";
                 try
                 {
-                    uint pc = device.ProblemCode;
-                    if (pc == (int)DORVETRO.CM.ProblemCode.CM_PROB_NONE)
+                    if (device.ProblemCode == (int)DORVETRO.CM.ProblemCode.CM_PROB_NONE)
                     {
                         problemText = "CM_PROB_NONE";
                     }
@@ -1549,7 +1535,7 @@ namespace WinUtils
 
             
             string pnputil = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
-            ExecProcess(pnputil, "/enum-drivers", null, new DataReceivedDelegate(EnumDORVETRODriversOutputDataReceived), new DataReceivedDelegate(EnumDORVETRODriversErrorDataReceived));
+            ExecProcess(pnputil, "/enum-drivers", null, EnumDORVETRODriversOutputDataReceived, EnumDORVETRODriversErrorDataReceived);
 
             if (enumDORVETRODriversData != null)
             {
@@ -2000,7 +1986,7 @@ namespace WinUtils
             }
         }
 
-    public static void DisplayPackageInfo(Windows.ApplicationModel.Package package)
+        public static void DisplayPackageInfo(Windows.ApplicationModel.Package package)
         {
             try
             {
@@ -2022,9 +2008,7 @@ namespace WinUtils
         static public bool AppxPackageExists(string packageName)
         {
 
-            var result = GetAppxPackage(packageName);
-
-            return result.Count > 0;
+            return GetAppxPackage(packageName).Count > 0;
         }
 
         /// <summary>
@@ -2094,11 +2078,10 @@ namespace WinUtils
             foreach (var package in packages)
             {
                 var removalOperation = packageManager.RemovePackageAsync(package.Id.FullName, RemovalOptions.RemoveForAllUsers);
-                var removalTask = Task.Run(() => waitForCompletion(removalOperation));
                 // Awaiting the task gives back the operation once it has completed; GetResults then
                 // reads the deployment result.
-                var task = await removalTask;
-                var result = task.GetResults();
+                var completedOperation = await Task.Run(() => waitForCompletion(removalOperation));
+                var result = completedOperation.GetResults();
                 if (!String.IsNullOrEmpty(result.ErrorText))
                 {
                     Console.WriteLine("RemoveAppxPackageAsync: " + result.ErrorText);
@@ -2111,9 +2094,8 @@ namespace WinUtils
             foreach (var package in packages)
             {
                 var removalOperation = packageManager.RemovePackageAsync(package.Id.FullName, RemovalOptions.RemoveForAllUsers);
-                var removalTask = Task.Run(() => waitForCompletion(removalOperation));
-                var task = await removalTask;
-                var result = task.GetResults();
+                var completedOperation = await Task.Run(() => waitForCompletion(removalOperation));
+                var result = completedOperation.GetResults();
                 if (!String.IsNullOrEmpty(result.ErrorText))
                 {
                     Console.WriteLine("RemoveAppxPackageAsync: " + result.ErrorText);
@@ -2452,11 +2434,6 @@ namespace WinUtils
             {
                 Utils.logWrite("Appx not found");
             }
-            // The desktop path resolved here is not used afterwards.
-            WshShell shell = new WshShell();
-            object shortcutLocation = "Desktop";
-            var desktop = (string)shell.SpecialFolders.Item(ref shortcutLocation) + "\\";
-
             string linkName = "DORVETRO Spatial Audio";
             if (shortcutName != null)
             {
